@@ -51,10 +51,6 @@ namespace OpenViewer.Models
 			m_protocol.OnNewPrim += new Protocol.NewPrim(NewPrim);
 
 			OnAvatar += new AvatarUpdates(HandleAvatarUpdate);
-			// OnNewPrim is subscribed twice, through NewPrim and directly, so each new prim
-			// message runs HandlePrimUpdate twice; the incoming-queue key check keeps the second
-			// run from adding a duplicate.
-			m_protocol.OnNewPrim += new Protocol.NewPrim(HandlePrimUpdate);
 		}
 
 		public bool Login(string loginURI, string username, string password)

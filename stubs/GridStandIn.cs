@@ -50,14 +50,18 @@ namespace OpenViewer.Protocol
 
 		public void Say(string message)
 		{
-			if (OnChat != null)
-				OnChat(message, m_username, ChatType.Say, Guid.Empty, Guid.Empty, new Vector3(0, 0, 0));
+			LocalChat(message, m_username, ChatType.Say);
 		}
 
 		public void Shout(string message)
 		{
+			LocalChat(message, m_username, ChatType.Shout);
+		}
+
+		private void LocalChat(string message, string fromName, ChatType type)
+		{
 			if (OnChat != null)
-				OnChat(message, m_username, ChatType.Shout, Guid.Empty, Guid.Empty, new Vector3(0, 0, 0));
+				OnChat(message, fromName, type, Guid.Empty, Guid.Empty, new Vector3(0, 0, 0));
 		}
 
 		private void Replay(string[] lines)
@@ -91,8 +95,7 @@ namespace OpenViewer.Protocol
 							OnNewPrim(Guid.Parse(words[1]), uint.Parse(words[2], CultureInfo.InvariantCulture), Vector(words, 3), shape);
 						break;
 					case "chat":
-						if (OnChat != null)
-							OnChat(string.Join(" ", words, 2, words.Length - 2), words[1], ChatType.Say, Guid.Empty, Guid.Empty, new Vector3(0, 0, 0));
+						LocalChat(string.Join(" ", words, 2, words.Length - 2), words[1], ChatType.Say);
 						break;
 					case "wait":
 						Thread.Sleep(int.Parse(words[1], CultureInfo.InvariantCulture));

@@ -171,8 +171,9 @@ namespace OpenViewer.Tests
 			PrimitiveBaseShape bigger = new PrimitiveBaseShape();
 			bigger.Scale = new Vector3(2, 3, 4);
 			m_protocol.Prim(id, 9, 5, bigger);
+			m_protocol.Prim(Guid.Empty, 9, 6, bigger);
 
-			Assert.Equal(new string[] { "added 9 1", "moved 5", "scaled 3", "shape" }, m_seen);
+			Assert.Equal(new string[] { "added 9 1", "moved 5", "scaled 3", "shape", "moved 6" }, m_seen);
 		}
 	}
 }

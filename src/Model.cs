@@ -133,25 +133,28 @@ namespace OpenViewer.Models
 			// against known entities instead of being queued.
 			if (avatarID != Guid.Empty) // Our UUIDs are reported as zeroes
 			{
-				if (m_entities.ContainsKey(avatarID))
+				lock (m_entities)
 				{
-					EntityObject ent = m_entities[avatarID];
-					ent.Position = position;
-				}
-				else
-				{
-					// New avatars are only queued here; they join m_entities when
-					// ProcessIncomingAvatars runs, and repeats before then keep the first start
-					// position.
-					lock (m_incomingAvatars)
+					if (m_entities.ContainsKey(avatarID))
 					{
-						if (! m_incomingAvatars.ContainsKey(avatarID))
+						EntityObject ent = m_entities[avatarID];
+						ent.Position = position;
+					}
+					else
+					{
+						// New avatars are only queued here; they join m_entities when
+						// ProcessIncomingAvatars runs, and repeats before then keep the first start
+						// position.
+						lock (m_incomingAvatars)
 						{
-							EntityObject ent = new EntityObject();
-							ent.FullID = avatarID;
-							ent.LocalID = localID;
-							ent.StartPosition = position;
-							m_incomingAvatars[avatarID] = ent;
+							if (! m_incomingAvatars.ContainsKey(avatarID))
+							{
+								EntityObject ent = new EntityObject();
+								ent.FullID = avatarID;
+								ent.LocalID = localID;
+								ent.StartPosition = position;
+								m_incomingAvatars[avatarID] = ent;
+							}
 						}
 					}
 				}
@@ -229,30 +232,33 @@ namespace OpenViewer.Models
 		{
 			if (avatarID != Guid.Empty) // Our UUIDs are reported as zeroes
 			{
-				// Known prims get position, scale and shape pushed through their events; the scale
-				// is taken from the shape, so shape must not be null.
-				if (m_entities.ContainsKey(avatarID))
+				lock (m_entities)
 				{
-					EntityObject ent = m_entities[avatarID];
-					ent.Position = position;
-					Math3D.Vector3 scale = new Vector3(shape.Scale.x, shape.Scale.y, shape.Scale.z);
-					ent.Scale = scale;
-					ent.UpdateShape(shape);
-				}
-				else
-				{
-					// Unknown prims keep their shape in PrimShape until ProcessIncomingPrim hands
-					// them to the scene.
-					lock (m_incomingPrims)
+					// Known prims get position, scale and shape pushed through their events; the scale
+					// is taken from the shape, so shape must not be null.
+					if (m_entities.ContainsKey(avatarID))
 					{
-						if (!m_incomingPrims.ContainsKey(avatarID))
+						EntityObject ent = m_entities[avatarID];
+						ent.Position = position;
+						Math3D.Vector3 scale = new Vector3(shape.Scale.x, shape.Scale.y, shape.Scale.z);
+						ent.Scale = scale;
+						ent.UpdateShape(shape);
+					}
+					else
+					{
+						// Unknown prims keep their shape in PrimShape until ProcessIncomingPrim hands
+						// them to the scene.
+						lock (m_incomingPrims)
 						{
-							EntityObject ent = new EntityObject();
-							ent.FullID = avatarID;
-							ent.LocalID = localID;
-							ent.StartPosition = position;
-							ent.PrimShape = shape;
-							m_incomingPrims[avatarID] = ent;
+							if (!m_incomingPrims.ContainsKey(avatarID))
+							{
+								EntityObject ent = new EntityObject();
+								ent.FullID = avatarID;
+								ent.LocalID = localID;
+								ent.StartPosition = position;
+								ent.PrimShape = shape;
+								m_incomingPrims[avatarID] = ent;
+							}
 						}
 					}
 				}

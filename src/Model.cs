@@ -240,8 +240,7 @@ namespace OpenViewer.Models
 					{
 						EntityObject ent = m_entities[avatarID];
 						ent.Position = position;
-						Math3D.Vector3 scale = new Vector3(shape.Scale.x, shape.Scale.y, shape.Scale.z);
-						ent.Scale = scale;
+						ent.Scale = shape.Scale;
 						ent.UpdateShape(shape);
 					}
 					else

@@ -11,7 +11,7 @@ using log4net;
 namespace OpenViewer.Models
 {
 
-	public delegate void AddNewEntity(Guid avatarID, EntityObject ent);
+	public delegate void AddNewEntity(Guid entityID, EntityObject ent);
 	public delegate void AvatarUpdates(Guid avatarID, uint localID, Vector3 position);
 	public delegate void ChangeShape(PrimitiveBaseShape shape);
 	public delegate void Connected();
@@ -223,22 +223,22 @@ namespace OpenViewer.Models
 			}
 		}
 
-		private void NewPrim(Guid avatarID, uint localID, Vector3 position, PrimitiveBaseShape shape)
+		private void NewPrim(Guid primID, uint localID, Vector3 position, PrimitiveBaseShape shape)
 		{
-			HandlePrimUpdate(avatarID, localID, position, shape);
+			HandlePrimUpdate(primID, localID, position, shape);
 		}
 
-		public void HandlePrimUpdate(Guid avatarID, uint localID, Vector3 position, PrimitiveBaseShape shape)
+		public void HandlePrimUpdate(Guid primID, uint localID, Vector3 position, PrimitiveBaseShape shape)
 		{
-			if (avatarID != Guid.Empty) // Our UUIDs are reported as zeroes
+			if (primID != Guid.Empty) // Our UUIDs are reported as zeroes
 			{
 				lock (m_entities)
 				{
 					// Known prims get position, scale and shape pushed through their events; the scale
 					// is taken from the shape, so shape must not be null.
-					if (m_entities.ContainsKey(avatarID))
+					if (m_entities.ContainsKey(primID))
 					{
-						EntityObject ent = m_entities[avatarID];
+						EntityObject ent = m_entities[primID];
 						ent.Position = position;
 						ent.Scale = shape.Scale;
 						ent.UpdateShape(shape);
@@ -249,14 +249,14 @@ namespace OpenViewer.Models
 						// them to the scene.
 						lock (m_incomingPrims)
 						{
-							if (!m_incomingPrims.ContainsKey(avatarID))
+							if (!m_incomingPrims.ContainsKey(primID))
 							{
 								EntityObject ent = new EntityObject();
-								ent.FullID = avatarID;
+								ent.FullID = primID;
 								ent.LocalID = localID;
 								ent.StartPosition = position;
 								ent.PrimShape = shape;
-								m_incomingPrims[avatarID] = ent;
+								m_incomingPrims[primID] = ent;
 							}
 						}
 					}

@@ -9,7 +9,7 @@ namespace OpenViewer.Protocol
 	public delegate void LandPatch(int x, int y, int width, float[] data);
 	public delegate void Chat(string message, string fromName, ChatType type, Guid id, Guid ownerid, Vector3 position);
 	public delegate void AvatarUpdate(Guid avatarID, uint localID, Vector3 position);
-	public delegate void NewPrim(Guid avatarID, uint localID, Vector3 position, PrimitiveBaseShape shape);
+	public delegate void NewPrim(Guid primID, uint localID, Vector3 position, PrimitiveBaseShape shape);
 
 	public enum ChatType
 	{
